@@ -9,6 +9,15 @@ namespace PearlMonitor.Tests {
         private static void Check(bool ok, string name) { Assert.True(ok, name); }
         [Fact] public void LocalScanner() { LeanTests.Run(Check); }
         [Fact] public void Account() { AccountClientTests.Run(Check); }
+        [Fact] public void AccountStandIn() {
+            string home = Path.Combine(Path.GetTempPath(), "CodexPearlAccount-" + Guid.NewGuid().ToString("N")), exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "codex.exe"), file = Path.Combine(home, "account-stand-in.json");
+            Directory.CreateDirectory(home);
+            File.WriteAllText(file, "{\"rateLimits\":null,\"rateLimitsByLimitId\":{\"codex\":{\"limitId\":\"codex\",\"limitName\":\"订阅额度\",\"primary\":{\"usedPercent\":42.5,\"windowDurationMins\":300,\"resetsAt\":1800000000},\"secondary\":{\"usedPercent\":7,\"windowDurationMins\":10080}}},\"usage\":{\"summary\":{\"lifetimeTokens\":4512267667}}}");
+            AccountSnapshot s = AccountClient.Read(exe, home, null); var w = QuotaWindow.Parse(s.Quota);
+            Assert.True(s.QuotaError == "" && s.AccountError == "" && w.Count == 2 && w[0].Period == "7 天" && w[0].Used == 7 && w[0].Reset == "重置时间未知" && w[1].Period == "5 小时" && w[1].Used == 42.5 && w[1].Label == "订阅额度" && w[1].ResetAt.HasValue && (long)s.Account["lifetimeTokens"] == 4512267667L, "stand-in quota windows and lifetime tokens arrive as written");
+            File.Delete(file); s = AccountClient.Read(exe, home, null); Directory.Delete(home, true);
+            Assert.True(s.Quota == null && s.Account == null && s.QuotaError.Contains("重新登录") && s.AccountError.Contains("重新登录"), "stand-in without a login file asks to log in again for both");
+        }
         [Fact] public void Environment() { EnvironmentTests.Run(Check); }
         [Fact] public void OverlayCompatibility() { OverlayCompatibilityTests.Run(Check); }
         [Fact] public void OverlayQuota() { OverlayQuotaTests.Run(Check); }
