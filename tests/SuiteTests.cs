@@ -18,6 +18,13 @@ namespace PearlMonitor.Tests {
             File.Delete(file); s = AccountClient.Read(exe, home, null); Directory.Delete(home, true);
             Assert.True(s.Quota == null && s.Account == null && s.QuotaError.Contains("重新登录") && s.AccountError.Contains("重新登录"), "stand-in without a login file asks to log in again for both");
         }
+        [Fact] public void FirstLaunch() {
+            string legacy = Path.Combine(Path.GetTempPath(), "CodexPearlLegacy-" + Guid.NewGuid().ToString("N")), from = Path.Combine(legacy, "CodexUsageMonitor", "overlay-settings.json");
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", legacy); Directory.CreateDirectory(Path.GetDirectoryName(from)); File.WriteAllText(from, "{\"enabled\":false}");
+            Data.ImportPreferences(); File.WriteAllText(from, "{\"enabled\":true}"); Data.ImportPreferences();
+            Assert.True(Data.S(Data.Read("overlay-settings.json"), "enabled") == "False" && File.Exists(Path.Combine(Data.DataDir, "initialized")), "first launch imports legacy overlay preferences once");
+            Assert.True(LegacyInstanceGuard.IsLegacy("codexmonitor", "CODEXMONITOR-RESPONSIVE.EXE") && !LegacyInstanceGuard.IsLegacy("CodexMonitorPearl", "CodexMonitor-responsive.exe") && LegacyInstanceGuard.Find().Count == 0, "legacy guard recognises only the old monitor");
+        }
         [Fact] public void Environment() { EnvironmentTests.Run(Check); }
         [Fact] public void OverlayCompatibility() { OverlayCompatibilityTests.Run(Check); }
         [Fact] public void OverlayQuota() { OverlayQuotaTests.Run(Check); }
