@@ -21,7 +21,7 @@ namespace PearlMonitor {
     bool changed=false;
     foreach(string p in files.Keys.Except(found).ToList()){files.Remove(p);changed=true;}
     foreach(string p in found)changed|=Read(p);
-    if(changed){ Directory.CreateDirectory(Path.GetDirectoryName(cachePath)); string tmp=cachePath+".tmp"; File.WriteAllText(tmp,new JavaScriptSerializer{MaxJsonLength=int.MaxValue}.Serialize(new Dictionary<string,object>{{"version",1},{"files",files}}),new UTF8Encoding(false)); if(File.Exists(cachePath))File.Replace(tmp,cachePath,null); else File.Move(tmp,cachePath); }
+    if(changed){ Directory.CreateDirectory(Path.GetDirectoryName(cachePath)); Data.Write(cachePath,new JavaScriptSerializer{MaxJsonLength=int.MaxValue}.Serialize(new Dictionary<string,object>{{"version",1},{"files",files}})); }
     var titles=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase); string index=Path.Combine(home,"session_index.jsonl");
     if(File.Exists(index)) using(var r=new StreamReader(new FileStream(index,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete),Encoding.UTF8)) for(string line;(line=r.ReadLine())!=null;) try{ var x=Data.Parse(line); if(Data.S(x,"id")!="")titles[Data.S(x,"id")]=Data.S(x,"thread_name"); }catch{}
     var db=Directory.GetFiles(home,"state_*.sqlite").Select(f=>Regex.Match(Path.GetFileName(f),@"^state_(\d{1,18})\.sqlite$")).Where(m=>m.Success).OrderByDescending(m=>long.Parse(m.Groups[1].Value)).FirstOrDefault();

@@ -16,7 +16,8 @@ namespace PearlMonitor {
   internal static string Percent(long n,long d){ return d<=0?"暂无数据":(100m*n/d).ToString("0.0",CultureInfo.InvariantCulture)+"%"; }
   internal static string DateKey(DateTime d){ return d.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture); }
   internal static Dictionary<string,object> Parse(string s){ return Obj(new JavaScriptSerializer {MaxJsonLength=int.MaxValue}.DeserializeObject(s)); }
-  internal static void Save(string name,object value){ Directory.CreateDirectory(DataDir); string dst=Path.Combine(DataDir,name), tmp=dst+".tmp"; File.WriteAllText(tmp,new JavaScriptSerializer().Serialize(value),new UTF8Encoding(false)); if(File.Exists(dst))File.Replace(tmp,dst,null); else File.Move(tmp,dst); }
+  internal static void Save(string name,object value){ Directory.CreateDirectory(DataDir); Write(Path.Combine(DataDir,name),new JavaScriptSerializer().Serialize(value)); }
+  internal static void Write(string dst,string text){ string tmp=dst+".tmp"; File.WriteAllText(tmp,text,new UTF8Encoding(false)); if(File.Exists(dst))File.Replace(tmp,dst,null); else File.Move(tmp,dst); }
   internal static Dictionary<string,object> Read(string name){ try{return Parse(File.ReadAllText(Path.Combine(DataDir,name),Encoding.UTF8));}catch{return new Dictionary<string,object>();} }
   internal static void ImportPreferences(){ Directory.CreateDirectory(DataDir); string seed=Path.Combine(DataDir,"initialized"); if(File.Exists(seed))return; string src=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"CodexUsageMonitor"); foreach(var name in new[]{"overlay-settings.json","subscription-date.json"}){ string from=Path.Combine(src,name), to=Path.Combine(DataDir,name); if(File.Exists(from)&&!File.Exists(to))File.Copy(from,to); } File.WriteAllText(seed,"Independent Pearl preferences",Encoding.UTF8); }
  }

@@ -60,9 +60,8 @@ namespace PearlMonitor {
   }
   internal static void InvalidateDiscovery(){ lock(gate){ discoveryDone=false; discovered=null; } }
   internal static void WriteSettings(string folder,RuntimeSettings s){
-   Directory.CreateDirectory(folder); string dst=Path.Combine(folder,File_),tmp=dst+".tmp";
-   File.WriteAllText(tmp,new JavaScriptSerializer().Serialize(new Dictionary<string,object>{{"logHome",s.LogHome??""},{"codexExecutable",s.CodexExecutable??""},{"accountHome",s.AccountHome??""}}),new UTF8Encoding(false));
-   if(File.Exists(dst))File.Replace(tmp,dst,null); else File.Move(tmp,dst);
+   Directory.CreateDirectory(folder);
+   Data.Write(Path.Combine(folder,File_),new JavaScriptSerializer().Serialize(new Dictionary<string,object>{{"logHome",s.LogHome??""},{"codexExecutable",s.CodexExecutable??""},{"accountHome",s.AccountHome??""}}));
   }
   internal static void Apply(RuntimeSettings s){ WriteSettings(Data.DataDir,s); lock(gate){ settings=s.Clone(); settingsError=""; } InvalidateDiscovery(); }
   internal static void ConfigureAccountProcess(ProcessStartInfo info,string accountHome){ if(!string.IsNullOrWhiteSpace(accountHome))info.EnvironmentVariables["CODEX_HOME"]=accountHome; }
