@@ -302,7 +302,7 @@ namespace PearlMonitor
             catch (ArgumentException) { }
             catch (FormatException) { }
             string value = Encoding.UTF8.GetString(bytes);
-            return new JsonSyntax(value).Valid() ? 1 : -1;
+            return new JsonSyntax(value).Valid() ? 0 : -1;
         }
     }
 }

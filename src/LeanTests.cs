@@ -212,6 +212,7 @@ namespace PearlMonitor
                 "{ broken token_count\nplain non-token line\n");
             root = invalid.Scan();
             Assert(Count(root, "totals", "total_tokens") == 110 && Count(root, "warnings", "invalid") == 4, "malformed negative fractional and unsafe counters rejected");
+            Assert(new JsonEventProbe().Classify(Utf8.GetBytes("{\"type\":\"event_msg\",\"payload\":\"token_count\"}")) == 0, "valid line of another shape is not a token event");
             invalid.Add(Event(110, 100, 12, 6, Today) + "\n" + Event(120, 105, 15, 8, Today) + "\n");
             root = invalid.Scan();
             Assert(Count(root, "warnings", "invalid") == 5 && Count(root, "totals", "total_tokens") == 123, "invalid cache delta rejected while later baseline remains correct");
