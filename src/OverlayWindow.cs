@@ -31,7 +31,7 @@ namespace PearlMonitor {
    int d=Convert.ToInt32(Data.Get(font,"dpi"),CultureInfo.InvariantCulture);double px=Convert.ToDouble(Data.Get(font,"points"),CultureInfo.InvariantCulture)*d/72;
    if(double.IsNaN(px)||double.IsInfinity(px)||px<=0)return;
    string f=Data.S(font,"family");bool b=Data.N(font,"weight")>=600;
-   if(f!=family||px!=pixelSize||b!=bold){family=f;pixelSize=px;bold=b;label.Font=new Font(f,(float)px,b?FontStyle.Bold:FontStyle.Regular,GraphicsUnit.Pixel);}
+   if(f!=family||px!=pixelSize||b!=bold){family=f;pixelSize=px;bold=b;var old=label.Font;label.Font=new Font(f,(float)px,b?FontStyle.Bold:FontStyle.Regular,GraphicsUnit.Pixel);old.Dispose();}
    dpi=d;Height=(int)Math.Round(28*px/12);Measure();
   }
   protected override void Dispose(bool disposing){if(disposing)tip.Dispose();base.Dispose(disposing);}
