@@ -9,7 +9,7 @@ namespace PearlMonitor {
     private static Dictionary<string, object> Json(string text) { return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(text); }
     private static string FixtureExe(string path) { Directory.CreateDirectory(Path.GetDirectoryName(path)); byte[] data = new byte[128]; data[0] = 0x4d; data[1] = 0x5a; data[60] = 64; data[64] = 0x50; data[65] = 0x45; File.WriteAllBytes(path, data); return path; }
     internal static void Run(Action<bool, string> check) {
-      string root = Path.Combine(Path.GetTempPath(), "PearlEnvironmentTests-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root);
+      string root = Path.Combine(Path.GetTempPath(), "PearlEnvironmentTests-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root); try {
       string profile = Path.Combine(root, "用户 有空格"), logHome = Path.Combine(root, "独立日志"), accountHome = Path.Combine(root, "独立账户"); Directory.CreateDirectory(profile); Directory.CreateDirectory(logHome); Directory.CreateDirectory(accountHome);
       Dictionary<string, string> variables = new Dictionary<string, string>(); Func<string, string> value = delegate(string key) { return variables.ContainsKey(key) ? variables[key] : null; };
       RuntimeSettings settings = new RuntimeSettings();
@@ -74,6 +74,7 @@ namespace PearlMonitor {
       AccountClient.ResponseSession partial = new AccountClient.ResponseSession(); DateTime now = DateTime.UtcNow;
       partial.Accept(Json("{\"id\":1,\"result\":{}}"), now); partial.Accept(Json("{\"id\":2,\"result\":{\"rateLimits\":{\"primary\":{\"usedPercent\":30}}}}"), now); partial.Accept(Json("{\"id\":3,\"error\":{\"code\":-32601}}"), now);
       check(partial.Done && partial.Snapshot().Quota != null && partial.Snapshot().Account == null && partial.Snapshot().AccountError.Contains("版本不支持"), "public unsupported cumulative interface preserves successful quota immediately");
+      } finally { Directory.Delete(root, true); }
     }
   }
 

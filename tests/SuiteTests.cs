@@ -21,7 +21,7 @@ namespace PearlMonitor.Tests {
         [Fact] public void FirstLaunch() {
             string legacy = Path.Combine(Path.GetTempPath(), "CodexPearlLegacy-" + Guid.NewGuid().ToString("N")), from = Path.Combine(legacy, "CodexUsageMonitor", "overlay-settings.json");
             System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", legacy); Directory.CreateDirectory(Path.GetDirectoryName(from)); File.WriteAllText(from, "{\"enabled\":false}");
-            Data.ImportPreferences(); File.WriteAllText(from, "{\"enabled\":true}"); Data.ImportPreferences();
+            Data.ImportPreferences(); File.WriteAllText(from, "{\"enabled\":true}"); Data.ImportPreferences(); Directory.Delete(legacy, true);
             Assert.True(Data.S(Data.Read("overlay-settings.json"), "enabled") == "False" && File.Exists(Path.Combine(Data.DataDir, "initialized")), "first launch imports legacy overlay preferences once");
             Assert.True(LegacyInstanceGuard.IsLegacy("codexmonitor", "CODEXMONITOR-RESPONSIVE.EXE") && !LegacyInstanceGuard.IsLegacy("CodexMonitorPearl", "CodexMonitor-responsive.exe") && LegacyInstanceGuard.Find().Count == 0, "legacy guard recognises only the old monitor");
         }
