@@ -8,7 +8,7 @@ using System.Web.Script.Serialization;
 namespace PearlMonitor {
  internal static class RuntimePaths {
   internal sealed class DiscoveryRoots { internal string Profile, Local, Roaming, ProgramFiles, PathVariable; }
-  const string File_="environment-settings.json"; static readonly object gate=new object(); static RuntimeSettings settings; static string settingsError="", discovered; static bool discoveryDone;
+  const string SettingsFile="environment-settings.json"; static readonly object gate=new object(); static RuntimeSettings settings; static string settingsError="", discovered; static bool discoveryDone;
   internal static RuntimeSettings Settings { get { lock(gate){ if(settings==null)Load(); return settings; } } }
   internal static string SettingsError { get { lock(gate){ if(settings==null)Load(); return settingsError; } } }
   internal static string LogHome { get { return ResolveLogHome(Settings,Environment.GetEnvironmentVariable,Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)); } }
@@ -16,7 +16,7 @@ namespace PearlMonitor {
    string saved=Settings.CodexExecutable; if(!string.IsNullOrWhiteSpace(saved))return saved;
    lock(gate){ if(!discoveryDone){ discovered=Discover(new DiscoveryRoots{Profile=Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),Local=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),Roaming=Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),ProgramFiles=Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),PathVariable=Environment.GetEnvironmentVariable("PATH")}); discoveryDone=true; } return discovered; } } }
   static void Load(){
-   settings=new RuntimeSettings(); settingsError=""; string file=Path.Combine(Data.DataDir,File_); if(!File.Exists(file))return;
+   settings=new RuntimeSettings(); settingsError=""; string file=Path.Combine(Data.DataDir,SettingsFile); if(!File.Exists(file))return;
    try{ var v=Data.Parse(File.ReadAllText(file,Encoding.UTF8)); settings.LogHome=Data.S(v,"logHome"); settings.CodexExecutable=Data.S(v,"codexExecutable"); settings.AccountHome=Data.S(v,"accountHome"); }
    catch{ settings=new RuntimeSettings(); settingsError="环境设置文件无法读取，已改用自动识别。"; }
   }
@@ -61,7 +61,7 @@ namespace PearlMonitor {
   internal static void InvalidateDiscovery(){ lock(gate){ discoveryDone=false; discovered=null; } }
   internal static void WriteSettings(string folder,RuntimeSettings s){
    Directory.CreateDirectory(folder);
-   Data.Write(Path.Combine(folder,File_),new JavaScriptSerializer().Serialize(new Dictionary<string,object>{{"logHome",s.LogHome??""},{"codexExecutable",s.CodexExecutable??""},{"accountHome",s.AccountHome??""}}));
+   Data.Write(Path.Combine(folder,SettingsFile),new JavaScriptSerializer().Serialize(new Dictionary<string,object>{{"logHome",s.LogHome??""},{"codexExecutable",s.CodexExecutable??""},{"accountHome",s.AccountHome??""}}));
   }
   internal static void Apply(RuntimeSettings s){ WriteSettings(Data.DataDir,s); lock(gate){ settings=s.Clone(); settingsError=""; } InvalidateDiscovery(); }
   internal static void ConfigureAccountProcess(ProcessStartInfo info,string accountHome){ if(!string.IsNullOrWhiteSpace(accountHome))info.EnvironmentVariables["CODEX_HOME"]=accountHome; }
