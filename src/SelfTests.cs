@@ -181,8 +181,8 @@ namespace PearlMonitor
         {
             c.SwitchPage(3); c.Details.ScrollToTop(); Pump(app, c.Window);
             Check(c.Details.ViewportWidth > 500 && c.Details.ExtentWidth <= c.Details.ViewportWidth + 1, "details fit width without hidden horizontal overflow " + context);
-            TextBlock[] values1 = { c.Details.TotalValue, c.Details.RateValue, c.Details.InputValue, c.Details.CachedValue, c.Details.UncachedValue, c.Details.OutputValue, c.Details.ReasoningValue, c.Details.AccountValue };
-            foreach (TextBlock block in values1)
+            TextBlock[] detailValues = { c.Details.TotalValue, c.Details.RateValue, c.Details.InputValue, c.Details.CachedValue, c.Details.UncachedValue, c.Details.OutputValue, c.Details.ReasoningValue, c.Details.AccountValue };
+            foreach (TextBlock block in detailValues)
             {
                 Rect bounds = Bounds(c.Window, block);
                 FormattedText text = new FormattedText(block.Text, CultureInfo.GetCultureInfo("zh-CN"), FlowDirection.LeftToRight,
@@ -191,10 +191,10 @@ namespace PearlMonitor
                     "details full number width " + block.Text + " " + context);
             }
             Rect previous = Rect.Empty;
-            Button[] values2 = { c.Details.RangeToday, c.Details.RangeYesterday, c.Details.RangeHistory };
-            for (int i = 0; i < values2.Length; i++)
+            Button[] rangeButtons = { c.Details.RangeToday, c.Details.RangeYesterday, c.Details.RangeHistory };
+            for (int i = 0; i < rangeButtons.Length; i++)
             {
-                Button button = values2[i];
+                Button button = rangeButtons[i];
                 Rect bounds = Bounds(c.Window, button);
                 Check(bounds.Left >= 0 && bounds.Right <= c.Window.ActualWidth + 1 && bounds.Top >= 0 && bounds.Bottom <= c.Window.ActualHeight + 1 && (previous.IsEmpty || bounds.Left >= previous.Right),
                     "detail range buttons visible and separate " + button.Content + " " + context);
