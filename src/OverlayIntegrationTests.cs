@@ -22,7 +22,6 @@ using Forms=System.Windows.Forms;
 
 namespace PearlMonitor {
  internal static class OverlayIntegrationTests {
-  static Action en;
   static Dictionary<string,object> Quota(double used,DateTime observed){
    double reset=(observed.AddDays(7)-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalSeconds;
    return new Dictionary<string,object>{

@@ -26,7 +26,7 @@ namespace PearlMonitor
 
         private static int NativeHit(Window w, Point p)
         {
-            int lParam = ((int)(short)p.Y << 16) | ((int)(ushort)(short)p.X);
+            int lParam = ((short)p.Y << 16) | (ushort)(short)p.X;
             return SendMessage(new WindowInteropHelper(w).Handle, 0x84, IntPtr.Zero, new IntPtr(lParam)).ToInt32();
         }
 
@@ -266,7 +266,7 @@ namespace PearlMonitor
                     Check(c.C<TextBlock>("Comparison").Text.Contains("128,000,000") && c.C<TextBlock>("Comparison").Text.Contains("暂无可比比例"), "zero prior has absolute change without invalid percentage");
                     yesterday["total_tokens"] = 64000000;
                     c.Display(scan);
-                    var manySessions = new List<object>((object[])sessions);
+                    var manySessions = new List<object>(sessions);
                     for (int i = 3; i <= 6; i++) manySessions.Add(new Dictionary<string, object> { { "id", "extra-" + i }, { "title", "较早聊天第" + i + "项" }, { "lastAt", DateTime.UtcNow.AddHours(-i).ToString("o") }, { "totals", yesterday }, { "today", yesterday }, { "yesterday", yesterday } });
                     scan["sessions"] = manySessions.ToArray();
                     c.Display(scan);
@@ -486,10 +486,9 @@ namespace PearlMonitor
                     silentScan["today"] = silentTotals; c.Window.Hide();
                     c.Display(silentScan);
                     Check(ReferenceEquals(c.LastScan, silentScan) && c.RenderCount == baseRenders && c.C<TextBlock>("TodayValue").Text == todayBefore && ReferenceEquals(rowsBefore, c.C<DataGrid>("RecentGrid").ItemsSource), "hidden refresh stores new data without rebuilding controls");
-                    MainController mc = c;
                     AccountSnapshot billing = new AccountSnapshot();
                     billing.Account = new Dictionary<string, object> { { "lifetimeTokens", 9876543210L }, { "observedAt", DateTime.UtcNow.ToString("o") } }; billing.Quota = multiWindowData;
-                    mc.AcceptBilling(billing, false);
+                    c.AcceptBilling(billing, false);
                     c.AcceptBilling(new AccountSnapshot { AccountError = "fixture later failure", QuotaError = "fixture later failure" }, false);
                     c.UpdateCurrent(); Check(c.RenderCount == baseRenders, "hidden current-chat update does not rebuild pages");
                     c.Window.Show(); Pump(app, c.Window);
